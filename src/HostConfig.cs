@@ -85,7 +85,7 @@ internal static partial class HostConfig
                 if (connected && nm.IsServer) HostTick(nm);
                 // Cleared on disconnect so the handler is registered again on the next
                 // connection's messaging manager.
-                if (!connected) registeredOn = nint.Zero;
+                if (!connected) registeredOn = 0;
                 return;
             }
             ClientTick(nm);
