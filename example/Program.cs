@@ -96,10 +96,13 @@ void Do(string command, string arg)
             run = null;
             Console.WriteLine("Back in the main menu.");
             break;
-        case "host" or "join" when !network.IsListening:
-            if (command == "host") network.StartHost();
-            else network.StartClient();
-            Console.WriteLine(command == "host" ? $"Hosting on port {network.Port}." : $"Joined the host on port {network.Port}.");
+        case "host" when !network.IsListening:
+            network.StartHost();
+            Console.WriteLine($"Hosting on port {network.Port}.");
+            break;
+        case "join" when !network.IsListening:
+            network.StartClient();
+            Console.WriteLine($"Joined the host on port {network.Port}.");
             break;
         case "leave" when network.IsListening:
             network.Shutdown();

@@ -14,6 +14,7 @@ using UnityEngine.UI;
 // with its config file already holding a few hand-written values.
 static class Game
 {
+    public const string MessageName = "minetro.StarterSpells.HostConfig";
     public static readonly string ConfigFile = Path.Combine(Directory.CreateTempSubdirectory("starterspells").FullName, "minetro.StarterSpells.cfg");
     public static readonly StringWriter Log = new();
     public static readonly string FirstSave;
@@ -110,7 +111,7 @@ static class Game
     {
         using var writer = new FastBufferWriter(1024, Allocator.Temp);
         writer.WriteValueSafe(payload);
-        host.CustomMessagingManager.SendNamedMessageToAll("minetro.StarterSpells.HostConfig", writer, NetworkDelivery.ReliableFragmentedSequenced);
+        host.CustomMessagingManager.SendNamedMessageToAll(MessageName, writer, NetworkDelivery.ReliableFragmentedSequenced);
         Frames(0.1f);
     }
 }

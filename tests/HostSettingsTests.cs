@@ -37,7 +37,7 @@ public class HostSettingsTests : GameTest
         Game.Network.StartHost();
         var client = Game.Other(hosts: false);
         string received = null;
-        client.CustomMessagingManager.RegisterNamedMessageHandler("minetro.StarterSpells.HostConfig", (_, reader) => reader.ReadValueSafe(out received));
+        client.CustomMessagingManager.RegisterNamedMessageHandler(Game.MessageName, (_, reader) => reader.ReadValueSafe(out received));
         Game.Frames(1.6f);
         Assert.Equal("General\u001FAllowLockedSpells\u001Ffalse", received);
         Assert.Contains("Sending this game's settings to all players.", Game.Log.ToString());
