@@ -96,7 +96,7 @@ public class PickerUI : MonoBehaviour
         instance?.Refresh(true);
     }
 
-    static System.Nullable<CharacterId> CurrentCharacter() => LocalWizard.Current;
+    static CharacterId? CurrentCharacter() => LocalWizard.Current;
 
     void Refresh(bool force)
     {
