@@ -139,10 +139,10 @@ public class PickerUI : MonoBehaviour
         }
         else
         {
-            var emphasized = Spells.NormalSpellFor(cid.Value);
-            value.text = emphasized == null ? "Default" : $"Default ({Spells.SpellName(emphasized.Value)})";
+            var normal = Spells.NormalSpellFor(cid.Value);
+            value.text = normal == null ? "Default" : $"Default ({Spells.SpellName(normal.Value)})";
             value.color = Color.white;
-            SetIcon(emphasized, false);
+            SetIcon(normal, false);
         }
         Plugin.Log.LogInfo($"Picker: {title.text} | {value.text}");
     }
