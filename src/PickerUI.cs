@@ -131,7 +131,7 @@ public class PickerUI : MonoBehaviour
             value.color = new Color(1f, 0.85f, 0.35f);
             SetIcon(overridden.Value, false);
         }
-        else if (sel != "Default" && System.Enum.TryParse<SpellType>(sel, out var spell))
+        else if (sel != Plugin.DefaultChoice && System.Enum.TryParse<SpellType>(sel, out var spell))
         {
             value.text = Spells.SpellName(spell) + " (locked)";
             value.color = new Color(1f, 1f, 1f, 0.6f);
